@@ -59,12 +59,13 @@ namespace IOT.Common.Update.Tests
         }
 
         [Fact]
-        public void ApplyCopiesNewAndChangedFilesWithProgress()
+        public void ApplyCopiesNewAndChangedFilesButNotThumbsDb()
         {
             Server("a.dll", "a");
             Directory.CreateDirectory(local);
             File.WriteAllText(Local("b.dll"), "old");
             Server("b.dll", "new");
+            Server("Thumbs.db", "cache");
             var utility = NewUtility();
             var progress = new List<int>();
             utility.StatusUpdated += (sender, e) => progress.Add(e.ProgressPercentage);
@@ -72,6 +73,7 @@ namespace IOT.Common.Update.Tests
             Assert.Equal(UpdateStatus.UpdatesApplied, utility.HasUnappliedUpdates());
             Assert.Equal("a", File.ReadAllText(Local("a.dll")));
             Assert.Equal("new", File.ReadAllText(Local("b.dll")));
+            Assert.False(File.Exists(Local("Thumbs.db")));
             Assert.Equal(100, progress.Last());
         }
 
@@ -99,14 +101,6 @@ namespace IOT.Common.Update.Tests
             File.WriteAllBytes(big, bytes);
             File.SetLastWriteTimeUtc(big, File.GetLastWriteTimeUtc(Local("big.bin")));
             Assert.True(utility.FileNeedsUpdate(big, local));
-        }
-
-        [Fact]
-        public void ThumbsDbIsNeverCopied()
-        {
-            Server("Thumbs.db", "cache");
-            Assert.Equal(UpdateStatus.UpdatesApplied, NewUtility().HasUnappliedUpdates());
-            Assert.False(File.Exists(Local("Thumbs.db")));
         }
 
         [Fact]
