@@ -85,21 +85,26 @@ namespace IOT.Common.Update.Tests
             // A .config file is replaced only when the server copy is newer.
             string config = Server("app.config", "server");
             File.WriteAllText(Local("app.config"), "local edit");
-            File.SetLastWriteTimeUtc(config, File.GetLastWriteTimeUtc(Local("app.config")).AddHours(-1));
+            DateTime localEdit = File.GetLastWriteTimeUtc(Local("app.config"));
+            File.SetLastWriteTimeUtc(config, localEdit.AddHours(-1));
             Assert.False(utility.FileNeedsUpdate(config, local));
-            File.SetLastWriteTimeUtc(config, File.GetLastWriteTimeUtc(Local("app.config")).AddHours(1));
+            File.SetLastWriteTimeUtc(config, localEdit.AddHours(1));
             Assert.True(utility.FileNeedsUpdate(config, local));
 
             // Same write time and length: a byte that differs in the second 2 MB batch is found.
             byte[] bytes = new byte[2097152 + 100];
             string big = Path.Combine(server, "big.bin");
-            File.WriteAllBytes(big, bytes);
             File.WriteAllBytes(Local("big.bin"), bytes);
-            File.SetLastWriteTimeUtc(big, File.GetLastWriteTimeUtc(Local("big.bin")));
+            DateTime localWrite = File.GetLastWriteTimeUtc(Local("big.bin"));
+            void WriteServerCopy()
+            {
+                File.WriteAllBytes(big, bytes);
+                File.SetLastWriteTimeUtc(big, localWrite);
+            }
+            WriteServerCopy();
             Assert.False(utility.FileNeedsUpdate(big, local));
             bytes[2097152 + 50] = 1;
-            File.WriteAllBytes(big, bytes);
-            File.SetLastWriteTimeUtc(big, File.GetLastWriteTimeUtc(Local("big.bin")));
+            WriteServerCopy();
             Assert.True(utility.FileNeedsUpdate(big, local));
         }
 
