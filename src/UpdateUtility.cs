@@ -256,9 +256,10 @@ namespace IOT.Common.Update
             }
             catch (Exception ex)
             {
-                // On failure the list is returned empty, so CheckDir sees no files and reports
-                // UpdatesApplied.
+                // A folder that cannot be listed is passed on to CheckDir, which reports
+                // UpdatesFailed rather than an empty, up-to-date folder.
                 ErrorMsg = ex.Message;
+                throw;
             }
 
             return result;

@@ -56,6 +56,14 @@ namespace IOT.Common.Update.Tests
             var utility = NewUtility(dir.Sub("missing"));
             Assert.Equal(UpdateStatus.UpdatesFailed, utility.HasUnappliedUpdates());
             Assert.Contains("missing", utility.ErrorMsg);
+
+            // A server folder that cannot be listed, here one that vanishes once the check has
+            // begun, fails too instead of passing as up to date.
+            string vanishing = Directory.CreateDirectory(dir.Sub("vanishing")).FullName;
+            var unlisted = NewUtility(vanishing);
+            unlisted.StatusUpdated += (sender, e) => Directory.Delete(vanishing);
+            Assert.Equal(UpdateStatus.UpdatesFailed, unlisted.HasUnappliedUpdates());
+            Assert.Contains("vanishing", unlisted.ErrorMsg);
         }
 
         [Fact]

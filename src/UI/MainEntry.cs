@@ -26,12 +26,17 @@ namespace IOT.Common.Update.UI
                     WaitForAppToClose();
                     MoveFiles();
                     RestartProcess();
+                    if (moveFailed)
+                    {
+                        WriteLogFile();
+                    }
                 }
             }
             catch (Exception ex)
             {
                 AddLogEntry(ex.Message);
-                // The log is only written to disk when an exception reaches Main.
+                // The log is written to disk when a file could not be moved or an exception
+                // reaches Main.
                 WriteLogFile();
             }
         }
@@ -78,6 +83,10 @@ namespace IOT.Common.Update.UI
                     {
                         allExited = true;
                     }
+                    foreach (Process process in processes)
+                    {
+                        process.Dispose();
+                    }
                 }
                 while (!allExited && DateTime.Now <= timeout);
             }
@@ -102,6 +111,7 @@ namespace IOT.Common.Update.UI
                     {
                         // One failed file is logged and the rest are still moved.
                         AddLogEntry(ex.Message);
+                        moveFailed = true;
                     }
                 }
             }
@@ -179,6 +189,7 @@ namespace IOT.Common.Update.UI
         private static string application = string.Empty;
         private static string arguments = string.Empty;
         private static bool displayHelp = false;
+        private static bool moveFailed = false;
 
         internal static void AddLogEntry(string status)
         {
