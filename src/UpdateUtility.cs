@@ -270,23 +270,23 @@ namespace IOT.Common.Update
             bool result = false;
             // Both hashes are computed at the same time; Result blocks until each task finishes
             // and rethrows its failure wrapped in an AggregateException.
-            Task<byte[]> bsTask = Task.Factory.StartNew<byte[]>(() => ComputeHash(File1));
-            Task<byte[]> hbTask = Task.Factory.StartNew<byte[]>(() => ComputeHash(File2));
+            Task<byte[]> serverHashTask = Task.Factory.StartNew<byte[]>(() => ComputeHash(File1));
+            Task<byte[]> localHashTask = Task.Factory.StartNew<byte[]>(() => ComputeHash(File2));
 
-            byte[] bsHash = bsTask.Result;
-            byte[] hbHash = hbTask.Result;
+            byte[] serverHash = serverHashTask.Result;
+            byte[] localHash = localHashTask.Result;
 
-            if (bsHash.LongLength != hbHash.LongLength)
+            if (serverHash.LongLength != localHash.LongLength)
             {
-                AddLogEntry(string.Format("Server hash length: {0}\tLocal hash length: {1}", bsHash.LongLength, hbHash.LongLength));
+                AddLogEntry(string.Format("Server hash length: {0}\tLocal hash length: {1}", serverHash.LongLength, localHash.LongLength));
                 result = true;
             }
             else
             {
-                result = !bsHash.SequenceEqual<byte>(hbHash);
+                result = !serverHash.SequenceEqual<byte>(localHash);
                 if (result)
                 {
-                    AddLogEntry(string.Format("Server hash: {0}\tLocal hash: {1}", bsHash, hbHash));
+                    AddLogEntry(string.Format("Server hash: {0}\tLocal hash: {1}", serverHash, localHash));
                 }
             }
             return result;
